@@ -20,8 +20,9 @@ internal sealed class PreparedUpdate {
         if (parts.Length != 2 || parts[0] == "" || Path.GetFileName(parts[0]) != parts[0]) throw new InvalidOperationException("La solicitud de actualización no es válida.");
         string package = Path.Combine(data, "actualizaciones", parts[0]);
         if (!File.Exists(package)) throw new InvalidOperationException("No se encontró el paquete de actualización.");
-        using (var hmac = new HMACSHA256(Encoding.UTF8.GetBytes(secret))) {
-            string mac = BitConverter.ToString(hmac.ComputeHash(File.ReadAllBytes(package))).Replace("-", "").ToLowerInvariant();
+        using (var hmac = new HMACSHA256(Encoding.UTF8.GetBytes(secret)))
+        using (var stream = File.OpenRead(package)) {
+            string mac = BitConverter.ToString(hmac.ComputeHash(stream)).Replace("-", "").ToLowerInvariant();
             if (mac != parts[1]) throw new InvalidOperationException("El paquete de actualización no es auténtico.");
         }
         try {

@@ -35,6 +35,7 @@ public sealed class ArchivoTests {
     private string Page() { return On(() => View().Controls[0].Text); }
     private string Status() { return On(() => window.Controls.OfType<Label>().Single().Text); }
     private void Run(string script) { On(() => View().CoreWebView2.ExecuteScriptAsync(script)); }
+    private void Navigate(string uri) { On(() => { View().CoreWebView2.Navigate(uri); return 0; }); }
     private string Source() { return On(() => View().CoreWebView2.Source); }
     private void Open(Func<bool> shown) {
         windows.Add(() => { window = new HostWindow(server, signal); Application.Run(window); closed.Set(); });
@@ -89,7 +90,7 @@ public sealed class ArchivoTests {
         Run("window.open('" + server.Url + "otra.php')");
         Until(() => Source() == server.Url + "otra.php");
         Run("window.open('ftp://archivo.invalid/otra.php')");
-        On(() => { View().CoreWebView2.Navigate("file:///etc/hostname"); return 0; });
+        Navigate("file:///etc/hostname");
         Assert.Equal(server.Url + "otra.php", Source());
         CloseAsPage();
     }
@@ -103,12 +104,12 @@ public sealed class ArchivoTests {
         OpenStartPage();
         string post = "chrome.webview.postMessage('" + Regex.Match(Page(), @"isia-update:prueba\.zip:\w+").Value + "')";
         // From another page of the service the same request is ignored.
-        On(() => { View().CoreWebView2.Navigate(server.Url + "otra.php"); return 0; });
+        Navigate(server.Url + "otra.php");
         Run(post);
         Thread.Sleep(500);
         Assert.False(closed.WaitOne(0));
         Assert.Null(On(() => window.PendingUpdate));
-        On(() => { View().CoreWebView2.Navigate(server.Url + "inicio.php"); return 0; });
+        Navigate(server.Url + "inicio.php");
         Run(post);
         Assert.True(closed.WaitOne(20000));
         window.PendingUpdate.Apply();
@@ -130,8 +131,9 @@ public sealed class ArchivoTests {
 
     [Fact]
     public void StopWaitsForTheRunningOperation() {
-        server = new LocalServer("php", Path.GetTempPath());
-        File.WriteAllText(Path.Combine(Path.GetTempPath(), "lenta.php"), "<?php sleep(13);");
+        string app = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
+        File.WriteAllText(Path.Combine(app, "lenta.php"), "<?php sleep(13);");
+        server = new LocalServer("php", app);
         server.Start();
         var slow = new WebClient { Proxy = null }.DownloadStringTaskAsync(server.Url + "lenta.php");
         Thread.Sleep(1000);
