@@ -20,9 +20,9 @@ internal sealed class HostWindow : Form {
 
     internal PreparedUpdate PendingUpdate { get; private set; }
 
-    internal HostWindow(LocalServer s, EventWaitHandle e) {
-        server = s;
-        signal = e;
+    internal HostWindow(LocalServer server, EventWaitHandle signal) {
+        this.server = server;
+        this.signal = signal;
         Text = "ISIA · Archivo parroquial";
         Size = new System.Drawing.Size(1280, 850);
         MinimumSize = new System.Drawing.Size(900, 650);

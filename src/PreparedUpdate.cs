@@ -8,9 +8,9 @@ internal sealed class PreparedUpdate {
     private readonly string root;
     private readonly string package;
 
-    private PreparedUpdate(string r, string p) {
-        root = r;
-        package = p;
+    private PreparedUpdate(string root, string package) {
+        this.root = root;
+        this.package = package;
     }
 
     // Only the local service knows the secret, so a valid mac shows the package is the one its page
